@@ -1,0 +1,205 @@
+// Stand-in for UnityEngine.UI, UnityEngine.Events and UnityEngine.EventSystems (the engine's UI widgets),
+// written from how src/ calls them. Not Unity's code. ScreenText is this stand-in's own: it prints what
+// a player would see of the windows, for the host's `screen` command.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
+using TMPro;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> _listeners = new List<UnityAction>();
+        public void AddListener(UnityAction call) => _listeners.Add(call);
+        public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
+        public void Invoke(T0 arg) { foreach (var l in _listeners.ToArray()) l(arg); }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class EventSystem : MonoBehaviour { }
+}
+
+namespace UnityEngine.UI
+{
+    using UnityEngine.Events;
+
+    public class Image : Component
+    {
+        public Color color = Color.white;
+        public bool raycastTarget = true;
+        public Sprite sprite;
+        public bool preserveAspect;
+    }
+
+    public class Outline : Component
+    {
+        public Color effectColor;
+        public Vector2 effectDistance;
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, disabledColor;
+    }
+
+    public class Button : Component
+    {
+        public UnityEvent onClick = new UnityEvent();
+        public Image targetGraphic;
+        public ColorBlock colors;
+        public bool interactable = true;
+
+        /// <summary>A click from the host: nothing happens on a button that is hidden or not interactable.</summary>
+        public bool Click()
+        {
+            TMP_InputField.Focused = null;
+            if (!interactable || !gameObject.activeInHierarchy) return false;
+            onClick.Invoke();
+            return true;
+        }
+    }
+
+    public class ScrollRect : Component
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public RectTransform content;
+        public RectTransform viewport;
+        public bool horizontal, vertical;
+        public MovementType movementType;
+        public float scrollSensitivity;
+    }
+
+    public class VerticalLayoutGroup : Component
+    {
+        public bool childControlWidth, childControlHeight, childForceExpandWidth, childForceExpandHeight;
+        public float spacing;
+        public RectOffset padding = new RectOffset(0, 0, 0, 0);
+
+        internal static float HeightOf(GameObject go)
+        {
+            var le = go.GetComponent<LayoutElement>();
+            return le == null ? 0f : Mathf.Max(le.minHeight, le.preferredHeight);
+        }
+
+        /// <summary>The active children's heights stacked, with the padding and spacing.</summary>
+        internal float PreferredHeight()
+        {
+            float h = padding.top + padding.bottom;
+            int n = 0;
+            foreach (var child in transform.children)
+            {
+                if (!child.gameObject.activeSelf || child.gameObject.destroyed) continue;
+                h += HeightOf(child.gameObject);
+                n++;
+            }
+            return h + Mathf.Max(0, n - 1) * spacing;
+        }
+    }
+
+    public class ContentSizeFitter : Component
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode verticalFit;
+    }
+
+    public class LayoutElement : Component
+    {
+        public float minHeight = -1f;
+        public float preferredHeight = -1f;
+    }
+
+    public class RectMask2D : Component { }
+
+    /// <summary>
+    /// The visible windows as text: each active label in order, a button as [label], one that is not
+    /// interactable as (label), a field as &lt;placeholder: text&gt;. A scrolled list shows only the
+    /// rows inside its viewport, each row on a line of its own.
+    /// </summary>
+    public static class ScreenText
+    {
+        private static readonly Regex Tags = new Regex("<[^>]+>");
+
+        public static string Dump()
+        {
+            var sb = new StringBuilder();
+            foreach (var go in Frames.All)
+            {
+                if (go.transform.parent != null || go.GetComponent<Canvas>() == null || !go.activeInHierarchy) continue;
+                foreach (var window in go.transform.children)
+                {
+                    if (!window.gameObject.activeInHierarchy) continue;
+                    sb.Append("== ").Append(window.name).Append(" ==\n");
+                    foreach (var part in window.children) Line(sb, part.gameObject);
+                }
+            }
+            return sb.ToString();
+        }
+
+        private static void Line(StringBuilder sb, GameObject go)
+        {
+            var tokens = new List<string>();
+            Walk(sb, go, tokens);
+            if (tokens.Count > 0) sb.Append(string.Join("  ", tokens)).Append('\n');
+        }
+
+        private static void Walk(StringBuilder sb, GameObject go, List<string> tokens)
+        {
+            if (!go.activeInHierarchy) return;
+            var button = go.GetComponent<Button>();
+            if (button != null)
+            {
+                var label = button.GetComponentInChildren<TMP_Text>();
+                string text = label != null ? Plain(label.text) : "";
+                tokens.Add(button.interactable ? "[" + text + "]" : "(" + text + ")");
+                return;
+            }
+            var field = go.GetComponent<TMP_InputField>();
+            if (field != null)
+            {
+                tokens.Add("<" + (field.placeholder != null ? Plain(field.placeholder.text) : "") + ": " + field.text + ">");
+                return;
+            }
+            var t = go.GetComponent<TMP_Text>();
+            if (t != null && Plain(t.text).Length > 0) tokens.Add(Plain(t.text));
+
+            var scroll = go.GetComponent<ScrollRect>();
+            if (scroll != null && scroll.content != null)
+            {
+                if (tokens.Count > 0) { sb.Append(string.Join("  ", tokens)).Append('\n'); tokens.Clear(); }
+                Rows(sb, scroll);
+                return;
+            }
+            foreach (var child in go.transform.children) Walk(sb, child.gameObject, tokens);
+        }
+
+        private static void Rows(StringBuilder sb, ScrollRect scroll)
+        {
+            var layout = scroll.content.gameObject.GetComponent<VerticalLayoutGroup>();
+            float top = scroll.content.anchoredPosition.y;
+            float bottom = top + scroll.viewport.rect.height;
+            float y = layout != null ? layout.padding.top : 0f;
+            foreach (var row in scroll.content.children)
+            {
+                if (!row.gameObject.activeSelf || row.gameObject.destroyed) continue;
+                float h = VerticalLayoutGroup.HeightOf(row.gameObject);
+                if (y + h > top + 0.5f && y < bottom - 0.5f) Line(sb, row.gameObject);
+                y += h + (layout != null ? layout.spacing : 0f);
+            }
+        }
+
+        private static string Plain(string s) => Tags.Replace(s ?? "", "").Trim();
+    }
+}
