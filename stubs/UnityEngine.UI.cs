@@ -132,60 +132,108 @@ namespace UnityEngine.UI
     {
         private static readonly Regex Tags = new Regex("<[^>]+>");
 
+        /// <summary>One line of the screen: its words, and the button or field behind each.</summary>
+        public class Line
+        {
+            public readonly List<string> Tokens = new List<string>();
+            public readonly List<Component> Parts = new List<Component>();
+            public override string ToString() => string.Join("  ", Tokens);
+        }
+
         public static string Dump()
         {
             var sb = new StringBuilder();
-            foreach (var go in Frames.All)
+            foreach (var line in Lines()) sb.Append(line).Append('\n');
+            return sb.ToString();
+        }
+
+        /// <summary>The visible button whose label is <paramref name="label"/> (or starts with it and a space),
+        /// or the field with that placeholder; with <paramref name="row"/>, only on a line holding that text.</summary>
+        public static Component Find(string label, string row)
+        {
+            foreach (var exact in new[] { true, false })
+                foreach (var line in Lines())
+                {
+                    if (row != null && line.ToString().IndexOf(row, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    for (int i = 0; i < line.Parts.Count; i++)
+                    {
+                        if (line.Parts[i] == null) continue;
+                        string name = Plain(line.Parts[i] is Button b ? LabelOf(b) : ((TMP_InputField)line.Parts[i]).placeholder?.text);
+                        if (exact ? string.Equals(name, label, StringComparison.OrdinalIgnoreCase)
+                                  : name.StartsWith(label + " ", StringComparison.OrdinalIgnoreCase)) return line.Parts[i];
+                    }
+                }
+            return null;
+        }
+
+        public static List<Line> Lines()
+        {
+            var lines = new List<Line>();
+            foreach (var go in Frames.All.ToArray())
             {
                 if (go.transform.parent != null || go.GetComponent<Canvas>() == null || !go.activeInHierarchy) continue;
                 foreach (var window in go.transform.children)
                 {
-                    if (!window.gameObject.activeInHierarchy) continue;
-                    sb.Append("== ").Append(window.name).Append(" ==\n");
-                    foreach (var part in window.children) Line(sb, part.gameObject);
+                    if (!window.gameObject.activeInHierarchy || window.childCount == 0) continue;
+                    var head = new Line();
+                    head.Tokens.Add("== " + window.name + " ==");
+                    head.Parts.Add(null);
+                    lines.Add(head);
+                    foreach (var part in window.children) LineOf(lines, part.gameObject);
                 }
             }
-            return sb.ToString();
+            return lines;
         }
 
-        private static void Line(StringBuilder sb, GameObject go)
+        private static void LineOf(List<Line> lines, GameObject go)
         {
-            var tokens = new List<string>();
-            Walk(sb, go, tokens);
-            if (tokens.Count > 0) sb.Append(string.Join("  ", tokens)).Append('\n');
+            var line = new Line();
+            Walk(lines, go, ref line);
+            if (line.Tokens.Count > 0) lines.Add(line);
         }
 
-        private static void Walk(StringBuilder sb, GameObject go, List<string> tokens)
+        private static string LabelOf(Button b)
+        {
+            var label = b.GetComponentInChildren<TMP_Text>();
+            return label != null ? label.text : "";
+        }
+
+        private static void Walk(List<Line> lines, GameObject go, ref Line line)
         {
             if (!go.activeInHierarchy) return;
             var button = go.GetComponent<Button>();
             if (button != null)
             {
-                var label = button.GetComponentInChildren<TMP_Text>();
-                string text = label != null ? Plain(label.text) : "";
-                tokens.Add(button.interactable ? "[" + text + "]" : "(" + text + ")");
+                string text = Plain(LabelOf(button));
+                line.Tokens.Add(button.interactable ? "[" + text + "]" : "(" + text + ")");
+                line.Parts.Add(button);
                 return;
             }
             var field = go.GetComponent<TMP_InputField>();
             if (field != null)
             {
-                tokens.Add("<" + (field.placeholder != null ? Plain(field.placeholder.text) : "") + ": " + field.text + ">");
+                line.Tokens.Add("<" + (field.placeholder != null ? Plain(field.placeholder.text) : "") + ": " + field.text + ">");
+                line.Parts.Add(field);
                 return;
             }
             var t = go.GetComponent<TMP_Text>();
-            if (t != null && Plain(t.text).Length > 0) tokens.Add(Plain(t.text));
+            if (t != null && Plain(t.text).Length > 0)
+            {
+                line.Tokens.Add(Plain(t.text));
+                line.Parts.Add(null);
+            }
 
             var scroll = go.GetComponent<ScrollRect>();
             if (scroll != null && scroll.content != null)
             {
-                if (tokens.Count > 0) { sb.Append(string.Join("  ", tokens)).Append('\n'); tokens.Clear(); }
-                Rows(sb, scroll);
+                if (line.Tokens.Count > 0) { lines.Add(line); line = new Line(); }
+                Rows(lines, scroll);
                 return;
             }
-            foreach (var child in go.transform.children) Walk(sb, child.gameObject, tokens);
+            foreach (var child in go.transform.children) Walk(lines, child.gameObject, ref line);
         }
 
-        private static void Rows(StringBuilder sb, ScrollRect scroll)
+        private static void Rows(List<Line> lines, ScrollRect scroll)
         {
             var layout = scroll.content.gameObject.GetComponent<VerticalLayoutGroup>();
             float top = scroll.content.anchoredPosition.y;
@@ -195,7 +243,7 @@ namespace UnityEngine.UI
             {
                 if (!row.gameObject.activeSelf || row.gameObject.destroyed) continue;
                 float h = VerticalLayoutGroup.HeightOf(row.gameObject);
-                if (y + h > top + 0.5f && y < bottom - 0.5f) Line(sb, row.gameObject);
+                if (y + h > top + 0.5f && y < bottom - 0.5f) LineOf(lines, row.gameObject);
                 y += h + (layout != null ? layout.spacing : 0f);
             }
         }
