@@ -72,7 +72,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class ScrollRect : Component
+    public class ScrollRect : MonoBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public RectTransform content;
@@ -80,6 +80,15 @@ namespace UnityEngine.UI
         public bool horizontal, vertical;
         public MovementType movementType;
         public float scrollSensitivity;
+
+        // Clamped: a list that got shorter is pulled back so it never scrolls past its end.
+        private void Update()
+        {
+            if (movementType != MovementType.Clamped || content == null || viewport == null) return;
+            var p = content.anchoredPosition;
+            p.y = Mathf.Clamp(p.y, 0f, Mathf.Max(0f, content.rect.height - viewport.rect.height));
+            content.anchoredPosition = p;
+        }
     }
 
     public class VerticalLayoutGroup : Component
@@ -243,7 +252,8 @@ namespace UnityEngine.UI
             {
                 if (!row.gameObject.activeSelf || row.gameObject.destroyed) continue;
                 float h = VerticalLayoutGroup.HeightOf(row.gameObject);
-                if (y + h > top + 0.5f && y < bottom - 0.5f) LineOf(lines, row.gameObject);
+                // a row shows when at least half of it is inside the viewport
+                if (y + h * 0.5f >= top && y + h * 0.5f <= bottom) LineOf(lines, row.gameObject);
                 y += h + (layout != null ? layout.spacing : 0f);
             }
         }

@@ -65,6 +65,7 @@ namespace GameStandIn
         public static void Create(string saveDir)
         {
             Utils.SaveDataPath = saveDir;
+            Frames.OnSpawned = Spawned;
             Localization.instance = new Localization();
             foreach (var w in Words) Localization.instance.m_words[w[0]] = w[1];
 
@@ -121,6 +122,14 @@ namespace GameStandIn
             inventory.transform.SetParent(gui.transform, false);
             var invGui = inventory.AddComponent<InventoryGui>();
             invGui.m_playerGrid = inventory.AddComponent<InventoryGrid>();
+        }
+
+        // Every effect or piece that appears is told on the console: what, where, and how loud.
+        private static void Spawned(GameObject go)
+        {
+            var sfx = go.GetComponent<ZSFX>();
+            System.Console.WriteLine("Spawned " + go.name.Replace("(Clone)", "") + " at " + go.transform.position +
+                (sfx != null ? " volume " + sfx.GetVolumeModifier().ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : ""));
         }
 
         /// <summary>The local player, with a player id that stays the same for the same name.</summary>

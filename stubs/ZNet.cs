@@ -293,6 +293,8 @@ public class ZNet : MonoBehaviour
         foreach (var p in m_peers) try { p.m_socket?.Close(); } catch (Exception) { }
         try { m_server?.m_socket?.Close(); } catch (Exception) { }
         m_peers.Clear();
+        m_isServer = false;
+        m_serverUid = 0L;
         ZRoutedRpc.instance = null;
         System.Console.WriteLine("Session closed.");
     }

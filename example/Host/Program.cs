@@ -46,13 +46,6 @@ if (File.Exists(built) && (!File.Exists(placed) || File.GetLastWriteTimeUtc(buil
     File.Copy(built, placed, true);
 
 World.Create(Path.Combine(dir, "save"));
-Frames.OnSpawned = go =>
-{
-    var sfx = go.GetComponent<ZSFX>();
-    Out.WriteLine("Spawned " + go.name.Replace("(Clone)", "") + " at " + go.transform.position +
-                  (sfx != null ? " volume " + sfx.GetVolumeModifier().ToString("0.##", CultureInfo.InvariantCulture) : ""));
-};
-
 // As BepInEx does: each plug-in class on its own object, and listed in Chainloader.PluginInfos.
 foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll"))
 {
