@@ -12,7 +12,7 @@ namespace ThorsKist.Tests
     public sealed class HostProcess : IDisposable
     {
         private static readonly string Repo = FindRepo();
-        private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+        private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
         private readonly Process _p;
         private readonly List<string> _lines = new List<string>();
         private int _mark;
@@ -32,7 +32,7 @@ namespace ThorsKist.Tests
         public HostProcess(string args, int port, Action<string> prepare = null)
         {
             Dir = Path.Combine(Session.Root, "game-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Dir);
+            Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "plugins"));
             prepare?.Invoke(Dir);
             var psi = new ProcessStartInfo("dotnet")
             {
@@ -119,7 +119,7 @@ namespace ThorsKist.Tests
                     if (stop >= 0)
                     {
                         int start = _lines.FindLastIndex(stop, l => l == "> screen");
-                        return string.Join("\n", _lines.Skip(start + 1).Take(stop - start - 1)) + "\n";
+                        return string.Concat(_lines.Skip(start + 1).Take(stop - start - 1).Select(l => l + "\n"));
                     }
                 }
                 Assert.True(DateTime.UtcNow < end, "the screen never came");
@@ -128,14 +128,16 @@ namespace ThorsKist.Tests
         }
 
         /// <summary>Looks at the screen until it shows that text.</summary>
-        public string ScreenShows(string text, int seconds = 15)
+        public string ScreenShows(string text) => ScreenWhere(s => s.Contains(text), "showed \"" + text + "\"");
+
+        public string ScreenWhere(Func<string, bool> ok, string what)
         {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
+            var end = DateTime.UtcNow.AddSeconds(15);
             while (true)
             {
                 string s = Screen();
-                if (s.Contains(text)) return s;
-                Assert.True(DateTime.UtcNow < end, "the screen never showed \"" + text + "\":\n" + s);
+                if (ok(s)) return s;
+                Assert.True(DateTime.UtcNow < end, "the screen never " + what + ":\n" + s);
                 Thread.Sleep(200);
             }
         }
