@@ -11,8 +11,9 @@ public class ItemConversion
     public ItemDrop m_from;
     public ItemDrop m_to;
 
-    /// <summary>Takes one of the first input the user has (or of the one named by prefab), or says there is none.</summary>
-    public static ItemConversion TakeOne(Player user, List<ItemConversion> conversions, string prefab)
+    /// <summary>Takes one of the first input the user has (or of the one named by prefab) into the station,
+    /// or says there is none.</summary>
+    public static ItemConversion TakeOne(Player user, List<ItemConversion> conversions, string prefab, Component station)
     {
         var inv = user.GetInventory();
         foreach (var c in conversions)
@@ -21,6 +22,7 @@ public class ItemConversion
             var item = inv.GetItem(c.m_from.m_itemData.m_shared.m_name);
             if (item == null) continue;
             inv.RemoveItem(item.m_shared.m_name, 1, -1, true);
+            MessageHud.Say("$msg_added " + item.m_shared.m_name + " (" + station.name + ")");
             return c;
         }
         ItemConversion wanted = null;
@@ -32,24 +34,20 @@ public class ItemConversion
 
 public class Smelter : MonoBehaviour
 {
-    public string m_name = "";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public int m_queued;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnAddOre(Player user, string prefab)
     {
-        var c = ItemConversion.TakeOne(user, m_conversion, prefab);
-        if (c == null) return false;
+        if (ItemConversion.TakeOne(user, m_conversion, prefab, this) == null) return false;
         m_queued++;
-        MessageHud.Say("$msg_added " + c.m_from.m_itemData.m_shared.m_name + " (" + m_name + ", " + m_queued + " queued)");
         return true;
     }
 }
 
 public class Fireplace : MonoBehaviour
 {
-    public string m_name = "";
     public ItemDrop m_fuelItem;
     public int m_fuel;
     public int m_maxFuel = 10;
@@ -71,31 +69,27 @@ public class Fireplace : MonoBehaviour
         }
         inv.RemoveItem(fuel, 1, -1, true);
         m_fuel++;
-        MessageHud.Say("$msg_added " + fuel + " (" + m_name + ", fuel " + m_fuel + "/" + m_maxFuel + ")");
+        MessageHud.Say("$msg_added " + fuel + " (" + name + ", fuel " + m_fuel + "/" + m_maxFuel + ")");
         return true;
     }
 }
 
 public class CookingStation : MonoBehaviour
 {
-    public string m_name = "";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public int m_cooking;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnUseItem(Player user, string prefab)
     {
-        var c = ItemConversion.TakeOne(user, m_conversion, prefab);
-        if (c == null) return false;
+        if (ItemConversion.TakeOne(user, m_conversion, prefab, this) == null) return false;
         m_cooking++;
-        MessageHud.Say("$msg_added " + c.m_from.m_itemData.m_shared.m_name + " (" + m_name + ", " + m_cooking + " cooking)");
         return true;
     }
 }
 
 public class Fermenter : MonoBehaviour
 {
-    public string m_name = "";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public string m_content = "";
 
@@ -107,10 +101,9 @@ public class Fermenter : MonoBehaviour
             MessageHud.Say("$msg_itsbusy");
             return false;
         }
-        var c = ItemConversion.TakeOne(user, m_conversion, prefab);
+        var c = ItemConversion.TakeOne(user, m_conversion, prefab, this);
         if (c == null) return false;
         m_content = c.m_from.m_itemData.m_shared.m_name;
-        MessageHud.Say("$msg_added " + m_content + " (" + m_name + ")");
         return true;
     }
 }

@@ -203,12 +203,6 @@ namespace GameStandIn
         private static void RecipeOf(string prefab, int amount, params Piece.Requirement[] needs)
             => ObjectDB.instance.m_recipes.Add(new Recipe { m_item = Drop(prefab), m_amount = amount, m_resources = needs });
 
-        private static T Station<T>(string name) where T : Component
-        {
-            var go = new GameObject(name);
-            var s = go.AddComponent<T>();
-            typeof(T).GetField("m_name").SetValue(s, name);
-            return s;
-        }
+        private static T Station<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
     }
 }
