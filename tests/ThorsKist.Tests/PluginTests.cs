@@ -41,6 +41,7 @@ namespace ThorsKist.Tests
         {
             using var s = new Session();
             Press(KeyCode.F3);
+            Click("KIST");
             string screen = Screen();
             foreach (var part in new[] { "THOR'S KIST", "No hird", "[KIST]", "[HIRD]", "<Search the Kist...: >" }) Assert.Contains(part, screen);
 
@@ -48,6 +49,7 @@ namespace ThorsKist.Tests
             Press(KeyCode.Tab);
             Assert.DoesNotContain("Inventory opened.", Log.Since(m));
 
+            Click("Search the Kist...");
             TMP_InputField.Focused.Type("wood");
             Frames(2);
             Press(KeyCode.Escape);
