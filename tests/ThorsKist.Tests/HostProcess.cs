@@ -62,8 +62,8 @@ namespace ThorsKist.Tests
             return (alice, bob);
         }
 
-        /// <summary>Alice founds Ravens and invites Bob, who accepts; both windows are open on the HIRD tab.</summary>
-        public static (HostProcess alice, HostProcess bob) Hird()
+        /// <summary>Alice founds Ravens and invites Bob; both windows are open on the HIRD tab, Bob's showing the invitation.</summary>
+        public static (HostProcess alice, HostProcess bob) Invited()
         {
             var (alice, bob) = Pair();
             alice.Send("key F3", "click HIRD", "click Name your hird...", "type Ravens", "click Found");
@@ -72,6 +72,13 @@ namespace ThorsKist.Tests
             alice.Send("click Invite @ Bob");
             bob.Send("key F3", "click HIRD");
             bob.ScreenShows("[Accept]");
+            return (alice, bob);
+        }
+
+        /// <summary>As Invited, and Bob accepts.</summary>
+        public static (HostProcess alice, HostProcess bob) Hird()
+        {
+            var (alice, bob) = Invited();
             bob.Send("click Accept");
             alice.Expect("Bob has joined the hird.");
             bob.ScreenShows("Bob\n");

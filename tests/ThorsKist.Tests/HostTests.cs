@@ -34,16 +34,12 @@ namespace ThorsKist.Tests
         [Fact]
         public void AnInviteAwaitsAReplyAndAcceptingJoinsTheHird()
         {
-            var (alice, bob) = HostProcess.Pair();
+            var (alice, bob) = HostProcess.Invited();
             using (alice)
             using (bob)
             {
-                alice.Send("key F3", "click HIRD", "click Found");
-                alice.ScreenShows("Bob  [Invite]");
-                alice.Send("click Invite @ Bob");
                 alice.ScreenShows("Bob  awaiting reply");
-                bob.Send("key F3", "click HIRD");
-                Assert.Contains("Alice invites you to join \"Alice's hird\".", bob.ScreenShows("[Accept]  [Decline]"));
+                Assert.Contains("Alice invites you to join \"Ravens\".", bob.ScreenShows("[Accept]  [Decline]"));
                 bob.Send("click Accept");
                 alice.Expect("Bob has joined the hird.");
                 bob.Expect("Bob has joined the hird.");
@@ -54,15 +50,10 @@ namespace ThorsKist.Tests
         [Fact]
         public void DecliningRemovesTheInviteOnBothSides()
         {
-            var (alice, bob) = HostProcess.Pair();
+            var (alice, bob) = HostProcess.Invited();
             using (alice)
             using (bob)
             {
-                alice.Send("key F3", "click HIRD", "click Found");
-                alice.ScreenShows("Bob  [Invite]");
-                alice.Send("click Invite @ Bob");
-                bob.Send("key F3", "click HIRD");
-                bob.ScreenShows("[Decline]");
                 bob.Send("click Decline");
                 bob.ScreenWhere(s => !s.Contains("INVITATION") && s.Contains("FOUND A HIRD"), "lost the invitation");
                 alice.ScreenWhere(s => !s.Contains("awaiting reply") && s.Contains("Bob  [Invite]"), "lost the invite");
@@ -102,7 +93,7 @@ namespace ThorsKist.Tests
         }
 
         [Fact]
-        public void RenamingReachesEveryMemberAndAnEmptyNameIsDenied()
+        public void RenamingReachesEveryMemberAndOnlyTheFounderHasIt()
         {
             var (alice, bob) = HostProcess.Hird();
             using (alice)
