@@ -39,7 +39,7 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TMP_InputField : Component
+    public class TMP_InputField : MonoBehaviour
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
@@ -47,6 +47,7 @@ namespace TMPro
         public static TMP_InputField Focused;
 
         private string _text = "";
+        private bool _allSelected;
         public UnityEvent<string> onValueChanged = new UnityEvent<string>();
         public RectTransform textViewport;
         public TMP_Text textComponent;
@@ -75,7 +76,8 @@ namespace TMPro
         }
 
         public bool isFocused => Focused == this && gameObject != null && gameObject.activeInHierarchy;
-        public void ActivateInputField() => Focused = this;
+        /// <summary>Takes the keyboard and selects all of the text, so what is typed next replaces it.</summary>
+        public void ActivateInputField() { Focused = this; _allSelected = true; }
         public void DeactivateInputField() { if (Focused == this) Focused = null; }
 
         /// <summary>Shows the text, or the placeholder while there is none.</summary>
@@ -85,14 +87,23 @@ namespace TMPro
             if (placeholder != null) placeholder.gameObject.SetActive(_text.Length == 0);
         }
 
-        /// <summary>Keys typed into the focused field, cut at the character limit.</summary>
+        /// <summary>Keys typed into the focused field: they replace a selection, else they add on; cut at the character limit.</summary>
         public void Type(string typed)
         {
-            string t = _text + typed;
+            string t = (_allSelected ? "" : _text) + typed;
+            _allSelected = false;
             if (characterLimit > 0 && t.Length > characterLimit) t = t.Substring(0, characterLimit);
             text = t;
         }
 
         private void OnEnable() => ForceLabelUpdate();
+
+        // Backspace deletes the selection, or else the last character.
+        private void Update()
+        {
+            if (!isFocused || !Input.GetKeyDown(KeyCode.Backspace)) return;
+            text = _allSelected || _text.Length == 0 ? "" : _text.Substring(0, _text.Length - 1);
+            _allSelected = false;
+        }
     }
 }

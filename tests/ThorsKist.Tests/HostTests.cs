@@ -99,12 +99,12 @@ namespace ThorsKist.Tests
             using (alice)
             using (bob)
             {
-                alice.Send("click Name this hird...", "type -Wolves", "click Rename");
-                bob.Expect("\"Ravens\" is now \"Ravens-Wolves\".");
-                alice.Expect("\"Ravens\" is now \"Ravens-Wolves\".");
-                bob.ScreenShows("THOR'S KIST  —  RAVENS-WOLVES");
+                alice.Send("click Name this hird...", "type Wolves", "click Rename");
+                bob.Expect("\"Ravens\" is now \"Wolves\".");
+                alice.Expect("\"Ravens\" is now \"Wolves\".");
+                bob.ScreenShows("THOR'S KIST  —  WOLVES");
                 bob.Send("wait 1.5", "map");
-                bob.Expect("Pin \"Ravens-Wolves\"");
+                bob.Expect("Pin \"Wolves\"");
                 Assert.DoesNotContain("[Rename]", bob.Screen());
             }
         }
