@@ -28,6 +28,9 @@ namespace ThorsKist
         private static readonly Dictionary<long, float>   PosSeenAt    = new Dictionary<long, float>();
 
         private static bool _loaded;
+        // A vault file that could not be loaded is kept aside before the
+        // first save writes over it.
+        private static bool _keepAside;
 
         private static bool  _dirty;
         private static float _nextSave;
@@ -120,6 +123,7 @@ namespace ThorsKist
                 if (ver != 1)
                 {
                     Main.Log.LogError("ThorsKist: vault file is protocol " + ver + ", this build speaks " + 1 + ". Refusing to load it.");
+                    _keepAside = true;
                     return;
                 }
 
@@ -138,6 +142,7 @@ namespace ThorsKist
             catch (Exception e)
             {
                 Main.Log.LogError("ThorsKist: could not load the vault file: " + e);
+                _keepAside = true;
             }
         }
 
@@ -165,6 +170,12 @@ namespace ThorsKist
                 }
 
                 string path = SavePath;
+                if (_keepAside && System.IO.File.Exists(path))
+                {
+                    System.IO.File.Copy(path, path + ".refused", true);
+                    Main.Log.LogWarning("ThorsKist: kept the vault file that could not be loaded as " + path + ".refused");
+                }
+                _keepAside = false;
                 string tmp  = path + ".tmp";
                 System.IO.File.WriteAllBytes(tmp, pkg.GetArray());
                 if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
@@ -211,6 +222,7 @@ namespace ThorsKist
             PosSeenAt.Clear();
             _loaded = false;
             _dirty  = false;
+            _keepAside = false;
         }
 
         // ---- queries ---------------------------------------------------
@@ -294,7 +306,7 @@ namespace ThorsKist
                         Kick(senderPeer, who, pkg.ReadLong());
                         break;
                     case Wire.C2S.Leave:
-                        Leave(who);
+                        Leave(senderPeer, who);
                         break;
                     case Wire.C2S.Rename:
                         Rename(senderPeer, who, pkg.ReadString());
@@ -426,13 +438,16 @@ namespace ThorsKist
             SendState(targetId); // so their own panel clears
         }
 
-        private static void Leave(long playerId)
+        private static void Leave(long peer, long playerId)
         {
             var v = VaultOf(playerId);
             if (v == null) return;
 
             if (v.Hird.OwnerId == playerId)
             {
+                // The last member leaving disbands the hird, so the Kist must be empty.
+                if (v.Hird.Members.Count == 1) { Disband(peer, playerId); return; }
+
                 // Founder leaving hands the hird on to the next member.
                 v.Hird.Members.RemoveAll(m => m.PlayerId == playerId);
 
@@ -606,10 +621,16 @@ namespace ThorsKist
             if (stacks.Count == 0) { Reject(peer, token, "Nothing to store."); return; }
 
             // Check the whole batch fits before moving any of it, so a full
-            // kist does not end with half the pile missing.
+            // kist does not end with half the pile missing. The stacks are tried
+            // together on a copy of the kist, as each may fit alone but not all.
+            var copy = new ZPackage();
+            v.Inventory.Save(copy);
+            var trial = NewInventory(v.Hird);
+            trial.Load(new ZPackage(copy.GetArray()));
             foreach (var s in stacks)
             {
-                if (!v.Inventory.CanAddItem(s, s.m_stack)) { Reject(peer, token, "The Kist is full."); return; }
+                if (!trial.CanAddItem(s, s.m_stack)) { Reject(peer, token, "The Kist is full."); return; }
+                trial.AddItem(s.Clone());
             }
             foreach (var s in stacks) v.Inventory.AddItem(s);
 

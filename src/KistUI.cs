@@ -545,7 +545,7 @@ public static class KistUI
         img.preserveAspect = true;
         img.raycastTarget = false;
         Place((RectTransform)iconObj.transform, new Vector2(0f, 0.5f), new Vector2(4f + IconSize * 0.5f, 0f),
-            new Vector2(IconSize, IconSize));
+            new Vector2(IconSize, IconSize), new Vector2(0.5f, 0.5f));
 
         // Name, qualified so two stacks of the same item at different qualities can't be
         // mistaken for each other.
@@ -626,9 +626,9 @@ public static class KistUI
             // the text.
             _hirdName.text = _hirdNameDraft;
             _hirdName.onValueChanged.AddListener(v => _hirdNameDraft = v);
-            // The draft is cleared as soon as Found is pressed, whether or not the request
-            // succeeds.
-            var create = NewButton(row.transform, "Found", FontRow, () => { KistClient.CreateHird(_hirdNameDraft); _hirdNameDraft = ""; });
+            // The draft and the field are cleared as soon as Found is pressed, whether or not the
+            // request succeeds.
+            var create = NewButton(row.transform, "Found", FontRow, () => { KistClient.CreateHird(_hirdNameDraft); _hirdName!.text = _hirdNameDraft = ""; });
             Place((RectTransform)create.transform, new Vector2(0f, 0.5f), new Vector2(266f * S + 18f, 0f),
                 new Vector2(78f * S, RowH));
             return;

@@ -102,8 +102,9 @@ namespace ThorsKist.Tests
                 Assert.True(s.Seen(said), said);
 
             s.Store("Wood", 1);
+            KistClient.Leave();
             KistClient.Disband();
-            Until(() => s.Seen("Empty the Kist before disbanding -- 1 stack(s) would be destroyed."));
+            Until(() => Log.Since(s.Mark).Split("Empty the Kist before disbanding -- 1 stack(s) would be destroyed.").Length == 3);
             Assert.True(KistClient.InHird);
         }
 
@@ -384,10 +385,12 @@ namespace ThorsKist.Tests
             string legacy = Path.Combine(Paths.ConfigPath, "ThorsKist");
             Directory.CreateDirectory(legacy);
             File.Move(file, Path.Combine(legacy, "kist_7.dat"));
+            byte[] good;
             using (var s = new Session())
             {
                 Until(() => InKist("Wood") == 12);
                 Assert.True(s.Seen("moved the vault out of BepInEx/config"));
+                good = File.ReadAllBytes(Path.Combine(s.SaveDir, "ThorsKist", "kist_7.dat"));
                 Assert.True(File.Exists(Path.Combine(s.SaveDir, "ThorsKist", "kist_7.dat")));
                 Assert.False(File.Exists(Path.Combine(legacy, "kist_7.dat")));
             }
@@ -396,9 +399,18 @@ namespace ThorsKist.Tests
             Directory.CreateDirectory(Path.Combine(odd, "ThorsKist"));
             var pkg = new ZPackage();
             pkg.Write(2);
-            File.WriteAllBytes(Path.Combine(odd, "ThorsKist", "kist_7.dat"), pkg.GetArray());
-            using (var s = new Session(saveDir: odd))
-                Assert.True(s.Seen("vault file is protocol 2, this build speaks 1. Refusing to load it."));
+            // A file that is refused, or breaks off, is kept aside when the first save writes over it.
+            foreach (var (bad, said) in new[] { (pkg.GetArray(), "vault file is protocol 2, this build speaks 1. Refusing to load it."),
+                         (good[..^6], "could not load the vault file") })
+            {
+                File.WriteAllBytes(Path.Combine(odd, "ThorsKist", "kist_7.dat"), bad);
+                using (var s = new Session(saveDir: odd))
+                {
+                    Assert.True(s.Seen(said));
+                    s.Found();
+                }
+                Assert.Equal(bad, File.ReadAllBytes(Path.Combine(odd, "ThorsKist", "kist_7.dat.refused")));
+            }
         }
 
         [Fact]
