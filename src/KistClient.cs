@@ -80,9 +80,9 @@ namespace ThorsKist
         {
             var p = Player.m_localPlayer;
             var pkg = new ZPackage();
-            // The leading 4 is the protocol version; OnMessage rejects any reply that does not
-            // start with 4.
-            pkg.Write(4);
+            // The protocol version leads; the server's OnMessage denies any message that does not
+            // start with it.
+            pkg.Write(Wire.Protocol);
             pkg.Write((byte)op);
             // Before the player exists the id goes out as 0.
             pkg.Write(p != null ? p.GetPlayerID() : 0L);
@@ -96,7 +96,7 @@ namespace ThorsKist
         {
             // Without a routed RPC layer the message is silently dropped.
             if (ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC("ThorsKist_C2S", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(Wire.RpcToServer, pkg);
         }
 
         public static void RequestState() { Send(NewMessage(Wire.C2S.RequestState)); }
@@ -221,7 +221,7 @@ namespace ThorsKist
             {
                 int v = pkg.ReadInt();
                 // A version mismatch stops reading, so nothing else in the package is parsed.
-                if (v != 4) { Message("Thor's Kist: version mismatch with the server."); return; }
+                if (v != Wire.Protocol) { Message("Thor's Kist: version mismatch with the server."); return; }
                 var op = (Wire.S2C)pkg.ReadByte();
                 switch (op)
                 {

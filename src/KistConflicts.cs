@@ -151,7 +151,7 @@ namespace ThorsKist
 
                 foreach (var p in info.Prefixes)
                 {
-                    if (p.owner == "zalsatec_ThorsKist") continue;            // our own, never a conflict
+                    if (p.owner == Main.GUID) continue;            // our own, never a conflict
                     var patch = p.PatchMethod;
                     if (patch == null) continue;
                     // Only a bool prefix can skip the original, so void prefixes are not noted.
@@ -160,7 +160,7 @@ namespace ThorsKist
                 }
                 foreach (var p in info.Transpilers)
                 {
-                    if (p.owner == "zalsatec_ThorsKist") continue;
+                    if (p.owner == Main.GUID) continue;
                     Note(p, method, stake, false);
                 }
             }

@@ -120,9 +120,9 @@ namespace ThorsKist
 
                 var pkg  = new ZPackage(System.IO.File.ReadAllBytes(path));
                 int ver  = pkg.ReadInt();
-                if (ver != 1)
+                if (ver != Wire.SaveFormat)
                 {
-                    Main.Log.LogError("ThorsKist: vault file is protocol " + ver + ", this build speaks " + 1 + ". Refusing to load it.");
+                    Main.Log.LogError("ThorsKist: vault file is protocol " + ver + ", this build speaks " + Wire.SaveFormat + ". Refusing to load it.");
                     _keepAside = true;
                     return;
                 }
@@ -159,7 +159,7 @@ namespace ThorsKist
                 System.IO.Directory.CreateDirectory(SaveDir);
 
                 var pkg = new ZPackage();
-                pkg.Write(1);
+                pkg.Write(Wire.SaveFormat);
                 pkg.Write(Vaults.Count);
                 foreach (var v in Vaults)
                 {
@@ -256,7 +256,7 @@ namespace ThorsKist
             try
             {
                 int ver = pkg.ReadInt();
-                if (ver != 4)
+                if (ver != Wire.Protocol)
                 {
                     Deny(senderPeer, "Your Thor's Kist version does not match the server's.");
                     return;
@@ -733,7 +733,7 @@ namespace ThorsKist
         private static ZPackage NewReply(Wire.S2C op)
         {
             var pkg = new ZPackage();
-            pkg.Write(4);
+            pkg.Write(Wire.Protocol);
             pkg.Write((byte)op);
             return pkg;
         }
@@ -741,7 +741,7 @@ namespace ThorsKist
         private static void SendToPeer(long peer, ZPackage pkg)
         {
             if (ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer, "ThorsKist_S2C", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer, Wire.RpcToClient, pkg);
         }
 
         private static void SendToPlayer(long playerId, ZPackage pkg)

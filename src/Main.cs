@@ -435,8 +435,8 @@ namespace ThorsKist
         [HarmonyPostfix]
         public static void RegisterRpcs(ZRoutedRpc __instance)
         {
-            __instance.Register<ZPackage>("ThorsKist_C2S", KistServer.OnMessage);
-            __instance.Register<ZPackage>("ThorsKist_S2C", KistClient.OnMessage);
+            __instance.Register<ZPackage>(Wire.RpcToServer, KistServer.OnMessage);
+            __instance.Register<ZPackage>(Wire.RpcToClient, KistClient.OnMessage);
             Main.Log.LogInfo("ThorsKist: routed RPCs registered.");
         }
 
