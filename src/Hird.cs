@@ -82,15 +82,15 @@ namespace ThorsKist
             h.Name = pkg.ReadString();
             h.OwnerId = pkg.ReadLong();
             h.Anchor = pkg.ReadVector3();
-            int nm = pkg.ReadInt();
-            for (int i = 0; i < nm; i++)
+            int memberCount = pkg.ReadInt();
+            for (int i = 0; i < memberCount; i++)
             {
-                long pid = pkg.ReadLong();
-                string nm2 = pkg.ReadString();
-                h.Members.Add(new HirdMember(pid, nm2));
+                long memberId = pkg.ReadLong();
+                string memberName = pkg.ReadString();
+                h.Members.Add(new HirdMember(memberId, memberName));
             }
-            int ni = pkg.ReadInt();
-            for (int i = 0; i < ni; i++)
+            int inviteCount = pkg.ReadInt();
+            for (int i = 0; i < inviteCount; i++)
             {
                 // An invite takes four fields, the invited player then the sender, matching the
                 // write order.

@@ -192,8 +192,8 @@ namespace ThorsKist
             btn.colors = cb;
             btn.onClick.AddListener(onClick);
 
-            TMP_Text label2 = NewText(go.transform, label, size, Parchment, TextAlignmentOptions.Center);
-            RectTransform t = label2.rectTransform;
+            TMP_Text text = NewText(go.transform, label, size, Parchment, TextAlignmentOptions.Center);
+            RectTransform t = text.rectTransform;
             t.anchorMin = Vector2.zero;
             t.anchorMax = Vector2.one;
             t.offsetMin = new Vector2(2f, 1f);

@@ -525,8 +525,8 @@ namespace ThorsKist
                 online++;
 
                 if (!PosByPlayer.TryGetValue(m.PlayerId, out var p)
-                    || !PosSeenAt.TryGetValue(m.PlayerId, out var at2)
-                    || Time.realtimeSinceStartup - at2 > 20f)
+                    || !PosSeenAt.TryGetValue(m.PlayerId, out var seenAt)
+                    || Time.realtimeSinceStartup - seenAt > 20f)
                 {
                     why = "Still waiting to hear where " + m.Name + " is.";
                     return false;
@@ -701,28 +701,28 @@ namespace ThorsKist
             }
 
             int n = pkg.ReadInt();
-            bool could = false;
+            bool took = false;
             for (int i = 0; i < n; i++)
             {
-                string pf = pkg.ReadString();
+                string name = pkg.ReadString();
                 int want  = pkg.ReadInt();
                 int qual  = pkg.ReadInt();
                 if (want <= 0) continue;
 
                 // Take what is there rather than refusing outright.
-                int have = KistStock.Count(v.Inventory, pf, qual);
+                int have = KistStock.Count(v.Inventory, name, qual);
                 if (have < want)
                 {
-                    Main.Log.LogWarning("ThorsKist: craft consume short by " + (want - have) + " x " + pf);
+                    Main.Log.LogWarning("ThorsKist: craft consume short by " + (want - have) + " x " + name);
                     want = have;
                 }
                 if (want <= 0) continue;
 
-                KistStock.Take(v.Inventory, pf, want, qual);
-                could = true;
+                KistStock.Take(v.Inventory, name, want, qual);
+                took = true;
             }
 
-            if (could)
+            if (took)
             {
                 MarkDirty();
                 SendStateToHird(v);
@@ -821,12 +821,12 @@ namespace ThorsKist
                 pkg.Write(false);
 
                 // Not in a hird: tell them about an open invitation, if any.
-                var inHird = VaultWithInviteFor(playerId);
-                if (inHird != null)
+                var invitedTo = VaultWithInviteFor(playerId);
+                if (invitedTo != null)
                 {
                     pkg.Write(true);
-                    pkg.Write(inHird.Hird.Name);
-                    var inv = inHird.Hird.Invites.Find(i => i.PlayerId == playerId);
+                    pkg.Write(invitedTo.Hird.Name);
+                    var inv = invitedTo.Hird.Invites.Find(i => i.PlayerId == playerId);
                     pkg.Write(inv != null ? inv.FromName : "");
                 }
                 else

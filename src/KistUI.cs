@@ -820,10 +820,10 @@ public static class KistUI
     private static void AddNotice(RectTransform parent, string text)
     {
         var row = NewPanel("notice", parent, Color.clear);
-        var row_le = row.AddComponent<LayoutElement>();
+        var le = row.AddComponent<LayoutElement>();
         var height = NoticeHeight(text, parent);
-        row_le.minHeight = height;
-        row_le.preferredHeight = height;
+        le.minHeight = height;
+        le.preferredHeight = height;
         _rows.Add(row);
 
         var notice = NewText(row.transform, text, FontSmall, Dim, TextAlignmentOptions.TopLeft);
