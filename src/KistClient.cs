@@ -472,7 +472,7 @@ namespace ThorsKist
             string shared = SharedNameOf(AnchorCostPrefab);
             string name = shared != null && Localization.instance != null
                 ? Localization.instance.Localize(shared) : AnchorCostPrefab;
-            return AnchorCostAmount.ToString() + " " + name;
+            return AnchorCostAmount + " " + name;
         }
 
         /// <summary>

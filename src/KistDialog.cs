@@ -210,7 +210,7 @@ namespace ThorsKist
             // The pivot equals the anchor, so the offset is measured between matching corners. For
             // example, an anchor of (0,1) with an offset of (16,-16) puts the node's top-left
             // corner 16 right and 16 down.
-            Place(rt, anchor, offset, size, new Vector2(anchor.x, anchor.y));
+            Place(rt, anchor, offset, size, anchor);
         }
 
         private static void Place(RectTransform rt, Vector2 anchor, Vector2 offset, Vector2 size, Vector2 pivot)

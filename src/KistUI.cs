@@ -305,7 +305,7 @@ public static class KistUI
         Place(_title.rectTransform, new Vector2(0f, 1f), new Vector2(pad, -pad),
             new Vector2(winW * 0.45f, header));
 
-        var close = NewButton(_root.transform, "X", FontRow, () => Close());
+        var close = NewButton(_root.transform, "X", FontRow, Close);
         Place((RectTransform)close.transform, new Vector2(1f, 1f), new Vector2(-pad, -pad), new Vector2(header, header));
 
         // Status line, well left of X so a long range string can't slide under the button.
@@ -770,7 +770,7 @@ public static class KistUI
         var have = KistClient.AnchorCostHeld();
         var enough = have >= KistClient.AnchorCostAmount;
 
-        // The cost line is shown only when there is a cost label, meaning no cost is configured.
+        // The cost line is shown only when there is a cost label, meaning a cost is configured.
         if (label.Length > 0)
         {
             var colour = enough ? "#9BBF7A" : "#D15C4C";

@@ -113,9 +113,9 @@ namespace ThorsKist
 
             MapPin = Config.Bind("Interface", "mapPin", true,
                 "Mark the Kist on your map. The pin follows the hird and cannot be deleted by hand.");
-            MapPinPrefab = Config.Bind<string>("Interface", "mapPinPrefab", "piece_chest_wood",
+            MapPinPrefab = Config.Bind("Interface", "mapPinPrefab", "piece_chest_wood",
                 "Build piece whose icon the Kist pin borrows. Any prefab with a Piece component works -- piece_chest_treasure, piece_chest_blackmetal and piece_chest_barrel are all real alternatives.");
-            UiScale = Config.Bind<float>("Interface", "uiScale", 1f,
+            UiScale = Config.Bind("Interface", "uiScale", 1f,
                 new ConfigDescription("Scales the Kist window's text and rows. Below 1 fits more on screen.", new AcceptableValueRange<float>(0.6f, 1.6f)));
             ScrollRowsPerNotch = Config.Bind("Interface", "scrollRowsPerNotch", 5,
                 new ConfigDescription("How many rows one notch of the mouse wheel moves the item list.", new AcceptableValueRange<int>(1, 25)));
@@ -269,7 +269,7 @@ namespace ThorsKist
             if (kist == null) return;
 
             CraftContext.EnterRaw();
-            try { __result = __result + KistStock.Count(kist, name, quality); }
+            try { __result += KistStock.Count(kist, name, quality); }
             finally { CraftContext.ExitRaw(); }
         }
     }
@@ -376,7 +376,7 @@ namespace ThorsKist
         [HarmonyPatch(typeof(StoreGui), "IsVisible"), HarmonyPostfix]
         public static void StoreGuiVisible(ref bool __result)
         {
-            if (KistUI.BlocksGameInput || KistDialog.IsOpen) __result = true;
+            if (Blocked) __result = true;
         }
 
         private static bool Blocked { get { return KistUI.BlocksGameInput || KistDialog.IsOpen; } }
