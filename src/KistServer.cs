@@ -264,7 +264,7 @@ namespace ThorsKist
 
                 var op     = (Wire.C2S)pkg.ReadByte();
                 long who   = pkg.ReadLong();
-                string nm  = pkg.ReadString();
+                string name = pkg.ReadString();
                 Vector3 at = pkg.ReadVector3();
 
                 if (who != 0L && !SenderIs(senderPeer, who))
@@ -276,7 +276,7 @@ namespace ThorsKist
                 if (who != 0L)
                 {
                     PeerByPlayer[who] = senderPeer;
-                    if (!string.IsNullOrEmpty(nm)) NameByPlayer[who] = nm;
+                    if (!string.IsNullOrEmpty(name)) NameByPlayer[who] = name;
                     PosByPlayer[who]  = at;
                     PosSeenAt[who]    = Time.realtimeSinceStartup;
                 }
@@ -291,13 +291,13 @@ namespace ThorsKist
                         SendState(who);
                         break;
                     case Wire.C2S.CreateHird:
-                        CreateHird(senderPeer, who, nm, at, pkg.ReadString());
+                        CreateHird(senderPeer, who, name, at, pkg.ReadString());
                         break;
                     case Wire.C2S.Invite:
-                        Invite(senderPeer, who, nm, pkg.ReadLong(), pkg.ReadString());
+                        Invite(senderPeer, who, name, pkg.ReadLong(), pkg.ReadString());
                         break;
                     case Wire.C2S.AcceptInvite:
-                        AcceptInvite(senderPeer, who, nm);
+                        AcceptInvite(senderPeer, who, name);
                         break;
                     case Wire.C2S.DeclineInvite:
                         DeclineInvite(who);
@@ -321,13 +321,13 @@ namespace ThorsKist
                         SetAnchor(senderPeer, who, at);
                         break;
                     case Wire.C2S.Deposit:
-                        Deposit(senderPeer, who, nm, at, pkg.ReadInt(), pkg.ReadPackage());
+                        Deposit(senderPeer, who, name, at, pkg.ReadInt(), pkg.ReadPackage());
                         break;
                     case Wire.C2S.Take:
                         Take(senderPeer, who, at, pkg.ReadInt(), pkg.ReadVector2i(), pkg.ReadString(), pkg.ReadInt());
                         break;
                     case Wire.C2S.Diag:
-                        Main.Log.LogWarning("ThorsKist DIAG [" + nm + "] " + pkg.ReadString());
+                        Main.Log.LogWarning("ThorsKist DIAG [" + name + "] " + pkg.ReadString());
                         break;
                     case Wire.C2S.ConsumeForCraft:
                         // no reply is sent for a craft consume
